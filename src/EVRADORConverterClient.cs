@@ -44,9 +44,9 @@ namespace PrileDor
                     {
                         ret.FileData = response.Content.ReadAsByteArrayAsync().Result;
                         // Takes the "filename=" part of Content-Disposition; First throws if that
-                        // part is missing, and any quotes around the name are kept.
+                        // part is missing; quotes around the name are dropped.
                         ret.FileName = response.Content.Headers.GetValues("Content-Disposition")?.FirstOrDefault()?.Split(";")
-                            .First(o => o.ToLower().Contains("filename="))?.Replace("filename=", "").Trim();
+                            .First(o => o.ToLower().Contains("filename="))?.Replace("filename=", "").Trim().Trim('"');
                     }
                     else if (response.Content.ReadAsStringAsync().Result.ToUpper().StartsWith("<!DOCTYPE"))
                     {
