@@ -48,11 +48,11 @@ namespace PrileDor
             Console.WriteLine("eSlog XML pretvornik v" + Const.ProductVersion);
             try
             {
-                // Negative results are parse errors and are returned as the exit code; 555 is the
-                // handler's marker that parsing succeeded. Any other value, such as help output,
+                // Non-zero results other than 555 are parse errors and are returned as the exit code;
+                // 555 is the handler's marker that parsing succeeded. Zero, such as help output,
                 // ends with exit code 0 and converts nothing.
                 var argsResult=GetCmdArguments(args);
-                if (argsResult < 0)
+                if (argsResult != 0 && argsResult != 555)
                 {
                     return argsResult;
                 }
@@ -153,8 +153,9 @@ namespace PrileDor
             // matches them by name.
             cmd.Handler = CommandHandler.Create<string, string, string, string>((i, o, rx, rr) =>
             {
-                var inputArg = i;
-                var outputArg = o;
+                // An existing folder named without the trailing separator is taken as a folder.
+                var inputArg = Directory.Exists(i) && !Path.EndsInDirectorySeparator(i) ? i + Path.DirectorySeparatorChar : i;
+                var outputArg = Directory.Exists(o) && !Path.EndsInDirectorySeparator(o) ? o + Path.DirectorySeparatorChar : o;
                 var regExRex = rx;
                 var regExRepl = rr;
 

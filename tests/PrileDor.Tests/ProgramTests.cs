@@ -112,6 +112,9 @@ public sealed class ProgramTests : IClassFixture<ConverterServiceFixture>, IDisp
         Assert.Equal(255, code);
         Assert.Contains("Nedovoljeno eksplicitno definirati ime izhodne datoteke (fixed.xml)", output);
         Assert.Empty(Files("out"));
+
+        Assert.Equal(0, Run("-i", "in", "-o", "out").Code);
+        Assert.Equal(["pretvorjen_one.xml", "pretvorjen_two.xml"], Files("out"));
     }
 
     [Fact]
