@@ -26,7 +26,7 @@ namespace PrileDor
         /// Set when the user fixes the output name via -o, -rx or -rr; otherwise the name from the
         /// service's response wins.
         /// </summary>
-        private static bool reusltFileHasCustomName = false;
+        private static bool resultFileHasCustomName = false;
 
         enum arguments
         {
@@ -99,7 +99,7 @@ namespace PrileDor
                                 var data = converter.Convert(File.ReadAllBytes(file.FullName), file.Name, addComments);
                                 if (data!=null && data.FileData != null)
                                 {
-                                    if (!reusltFileHasCustomName)
+                                    if (!resultFileHasCustomName)
                                         targetFile = Path.GetFileName(data.FileName);
                                     File.WriteAllBytes(Path.Combine(targetFolder, targetFile), data.FileData);
                                     Console.WriteLine("\t>> Pretvorba uspešna");
@@ -182,7 +182,7 @@ namespace PrileDor
                     // disables both regex naming and the service's name.
                     if (!string.IsNullOrWhiteSpace(fname))
                     {
-                        reusltFileHasCustomName = true;
+                        resultFileHasCustomName = true;
                         targetFile = fname;
                     }
                     if (!string.IsNullOrWhiteSpace(fpath))
@@ -194,12 +194,12 @@ namespace PrileDor
                 {
                     if (!string.IsNullOrWhiteSpace(regExRex))
                     {
-                        reusltFileHasCustomName = true;
+                        resultFileHasCustomName = true;
                         fileNameRegex = new Regex(regExRex);
                     }
                     if (!string.IsNullOrWhiteSpace(regExRepl))
                     {
-                        reusltFileHasCustomName = true;
+                        resultFileHasCustomName = true;
                         fileNameReplace = regExRepl;
                     }
                 }
