@@ -156,8 +156,6 @@ namespace PrileDor
                 // An existing folder named without the trailing separator is taken as a folder.
                 var inputArg = Directory.Exists(i) && !Path.EndsInDirectorySeparator(i) ? i + Path.DirectorySeparatorChar : i;
                 var outputArg = Directory.Exists(o) && !Path.EndsInDirectorySeparator(o) ? o + Path.DirectorySeparatorChar : o;
-                var regExRex = rx;
-                var regExRepl = rr;
 
                 // Comments are always requested whenever arguments are parsed, not only when -c is
                 // given.
@@ -192,15 +190,15 @@ namespace PrileDor
                 // Regex options take effect only when -o did not already fix an output file name.
                 if (string.IsNullOrWhiteSpace(targetFile))
                 {
-                    if (!string.IsNullOrWhiteSpace(regExRex))
+                    if (!string.IsNullOrWhiteSpace(rx))
                     {
                         resultFileHasCustomName = true;
-                        fileNameRegex = new Regex(regExRex);
+                        fileNameRegex = new Regex(rx);
                     }
-                    if (!string.IsNullOrWhiteSpace(regExRepl))
+                    if (!string.IsNullOrWhiteSpace(rr))
                     {
                         resultFileHasCustomName = true;
-                        fileNameReplace = regExRepl;
+                        fileNameReplace = rr;
                     }
                 }
 
